@@ -9,6 +9,7 @@ using System.Windows.Media.Imaging;
 using System.Windows.Threading;
 using Luma.Models;
 using Luma.Services;
+using ImageMetadata = Luma.Models.ImageMetadata;
 
 namespace Luma;
 
@@ -746,7 +747,7 @@ public partial class MainWindow : Window, INotifyPropertyChanged
                 : "Luma를 이미지 형식의 연결 프로그램으로 등록했습니다. 파일에서 ‘연결 프로그램’을 선택해 사용할 수 있습니다.",
                 "Luma · 파일 연결 설정", MessageBoxButton.OK, MessageBoxImage.Information);
         }
-        catch (Exception ex) when (ex is UnauthorizedAccessException or System.Security.SecurityException or IOException or InvalidOperationException)
+        catch (Exception ex) when (ex is ArgumentException or UnauthorizedAccessException or System.Security.SecurityException or IOException or InvalidOperationException)
         {
             Status("파일 연결 등록 실패 · " + ex.Message);
             MessageBox.Show(this, "Windows에 파일 연결을 등록하지 못했습니다. 다시 시도해 주세요.\n\n" + ex.Message, "Luma · 파일 연결 설정", MessageBoxButton.OK, MessageBoxImage.Warning);

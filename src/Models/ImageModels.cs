@@ -1,4 +1,5 @@
 using System.ComponentModel;
+using System.IO;
 using System.Runtime.CompilerServices;
 using System.Windows.Media.Imaging;
 
@@ -42,3 +43,7 @@ public sealed record EditSettings(int Rotation = 0, bool Flip = false, double Br
                                   bool CenterCrop = false);
 public sealed record ImageMetadata(uint Width, uint Height, string Format, string ColorSpace,
                                    uint Depth, string? Camera, string? TakenAt, string? Exposure);
+public sealed record DecodedImage(BitmapSource Bitmap, ImageMetadata Metadata);
+public sealed record AnimationFrame(BitmapSource Bitmap, int DelayMs);
+public sealed record ExportOptions(string Format, uint MaxWidth, uint MaxHeight, int Quality, bool StripMetadata);
+public sealed record BatchResult(int Succeeded, IReadOnlyList<string> Errors);

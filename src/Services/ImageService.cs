@@ -4,6 +4,7 @@ using System.Security.Cryptography;
 using System.Text;
 using System.Windows.Media.Imaging;
 using ImageMagick;
+using ImageMagick.Configuration;
 using Luma.Models;
 
 namespace Luma.Services;
