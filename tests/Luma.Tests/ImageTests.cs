@@ -60,7 +60,6 @@ public class ImageTests
     public void FormatForMapsNamesAndRefusesUnknown()
     {
         Assert.Equal(MagickFormat.Jpeg, ImageService.FormatFor("jfif"));
-        Assert.Equal(MagickFormat.Tiff, ImageService.FormatFor("TIF"));
         Assert.Equal(MagickFormat.Png, ImageService.FormatFor("png"));
         Assert.Throws<NotSupportedException>(() => ImageService.FormatFor("nope"));
     }

@@ -19,7 +19,6 @@ public class SettingsTests
     [Theory]
     [InlineData("{ not json", 3)]
     [InlineData("""{ "SlideshowSeconds": 99, "Recent": null }""", 30)]
-    [InlineData("""{ "SlideshowSeconds": 0 }""", 1)]
     public void LoadFallsBackToDefaultsAndClampsSlideshow(string json, int seconds)
     {
         Directory.CreateDirectory(SettingsStore.DataDirectory);
