@@ -71,8 +71,9 @@ public class LibraryTests
     [Fact]
     public void SamplePhotosShipWithTheBuild()
     {
+        ImageService.Initialize();
         var items = LibraryService.Open(Path.Combine(AppContext.BaseDirectory, "Samples"));
         Assert.Equal(4, items.Count);
-        Assert.All(items, item => Assert.True(ImageService.Read(item).Width > 0));
+        Assert.All(items, item => { using var image = ImageService.Read(item); Assert.True(image.Width > 0); });
     }
 }
