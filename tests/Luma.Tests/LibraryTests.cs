@@ -1,4 +1,6 @@
+using System.Formats.Tar;
 using System.IO.Compression;
+using System.Text;
 using Luma.Models;
 using Luma.Services;
 using SharpCompress.Archives;
@@ -35,19 +37,29 @@ public class LibraryTests
         Assert.Equal(Path.Combine(folder, "img10.jpg"), items[2].FilePath);
     }
 
-    [Fact]
-    public void OpenArchiveListsPictureEntriesAndReadsTheirBytes()
+    [Theory]
+    [InlineData("photos.cbz")]
+    [InlineData("photos.tar")]
+    public void OpenArchiveListsPictureEntriesAndReadsTheirBytes(string name)
     {
-        var path = Path.Combine(TestFiles.Folder(), "photos.cbz");
-        using (var zip = ZipFile.Open(path, ZipArchiveMode.Create))
+        var path = Path.Combine(TestFiles.Folder(), name);
+        var entries = new[] { ("pics/b10.png", "ten"), ("readme.txt", "no"), ("pics/b9.png", "nine") };
+        if (name.EndsWith(".tar"))
         {
-            foreach (var (key, text) in new[] { ("pics/b10.png", "ten"), ("readme.txt", "no"), ("pics/b9.png", "nine") })
+            using var tar = new TarWriter(File.Create(path));
+            foreach (var (key, text) in entries)
+                tar.WriteEntry(new UstarTarEntry(TarEntryType.RegularFile, key) { DataStream = new MemoryStream(Encoding.UTF8.GetBytes(text)) });
+        }
+        else
+        {
+            using var zip = ZipFile.Open(path, ZipArchiveMode.Create);
+            foreach (var (key, text) in entries)
                 using (var writer = new StreamWriter(zip.CreateEntry(key).Open())) writer.Write(text);
         }
         var items = LibraryService.Open(path);
         Assert.Equal(["pics/b9.png", "pics/b10.png"], items.Select(i => i.EntryKey));
         Assert.All(items, i => Assert.Equal(path, i.FilePath));
-        Assert.Equal("nine"u8.ToArray(), LibraryService.ReadBytes(items[0]));
+        Assert.Equal(["nine", "ten"], items.Select(i => Encoding.UTF8.GetString(LibraryService.ReadBytes(i))));
         Assert.Throws<FileNotFoundException>(() => LibraryService.ReadBytes(new ImageItem { FilePath = path, EntryKey = "pics/gone.png" }));
     }
 
