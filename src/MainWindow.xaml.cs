@@ -245,10 +245,11 @@ public partial class MainWindow : Window, INotifyPropertyChanged
 
     async void SelectItem(ImageItem? item)
     {
-        // Re-selecting the current item only re-syncs the lists, so its edits and its decoded
-        // image are kept.
-        if (ReferenceEquals(current, item) && current != null)
+        // Re-selecting the current image only re-syncs the lists, so its edits and its decoded
+        // image are kept. It is matched by Id, since favourites are rebuilt as fresh items.
+        if (current != null && item?.Id == current.Id)
         {
+            current = item;
             SyncSelection();
             return;
         }
